@@ -6,8 +6,6 @@ using Stardew.Velrifen.AutomaticGates.Framework;
 using StardewModdingAPI;
 using StardewModdingAPI.Events;
 using StardewValley;
-using StardewValley.BellsAndWhistles;
-using StardewValley.Network;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

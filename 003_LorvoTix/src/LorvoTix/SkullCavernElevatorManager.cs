@@ -66,6 +66,22 @@ internal sealed class SkullCavernElevatorManager
     /// <summary>Returns the exact mine ID vanilla uses for a displayed Skull Cavern floor.</summary>
     internal static int ToMineLevel(int displayedFloor) => 120 + displayedFloor;
 
+    /// <summary>Computed checks of the patches, the floor arithmetic and the progress-request policy.</summary>
+    internal IDictionary<string, bool> GetValidationStatus()
+    {
+        MethodInfo[] patched = [AccessTools.Method(typeof(MineShaft), "resetLocalState"), AccessTools.Method(typeof(MineShaft), nameof(MineShaft.checkAction)), AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction))];
+        return new Dictionary<string, bool>
+        {
+            ["PatchesOwned"] = patched.All(method => Harmony.GetPatchInfo(method)?.Owners.Contains(Harmony.Id) == true),
+            ["CheckpointRounding"] = CheckpointForDisplayedFloor(14) == 10 && CheckpointForDisplayedFloor(15) == 15 && CheckpointForDisplayedFloor(-3) == 0,
+            ["MineLevel"] = ToMineLevel(5) == 125,
+            ["ProgressPolicy"] = SkullCavernProgressRequestPolicy.IsValid(true, true, 17, 3, 3, 15)
+                && !SkullCavernProgressRequestPolicy.IsValid(true, true, 17, 2, 3, 15)
+                && !SkullCavernProgressRequestPolicy.IsValid(true, true, 17, 3, 3, 20)
+                && !SkullCavernProgressRequestPolicy.IsValid(false, false, -1, 3, 3, 15)
+        };
+    }
+
     private static bool IsSkullFloor(MineShaft mine)
         => mine.mineLevel > 120 && mine.mineLevel != 77377 && mine.getMineArea(-1) == 121;
 
@@ -233,4 +249,13 @@ internal sealed class SkullCavernElevatorManager
         e.SpriteBatch.Draw(Game1.staminaRect, new Rectangle((int)panel.X + 31, (int)panel.Y + 4, 2, 88), null, new Color(45, 50, 58), 0, Vector2.Zero, SpriteEffects.None, depth + .0002f);
         e.SpriteBatch.Draw(Game1.mouseCursors, panel + new Vector2(44, 44), new Rectangle(256, 256, 10, 10), Color.White, 0, Vector2.Zero, 2f, SpriteEffects.None, depth + .0003f);
     }
+}
+
+/// <summary>Decides whether a farmhand's checkpoint message may be stored on the host.</summary>
+internal static class SkullCavernProgressRequestPolicy
+{
+    /// <summary>The sender is online on a Skull Cavern floor, the message is for today, and its checkpoint is the one of the floor the sender is on.</summary>
+    public static bool IsValid(bool hasSender, bool isSkullFloor, int senderFloor, int requestDay, int today, int requestFloor)
+        => hasSender && isSkullFloor && requestDay == today && requestFloor > 0
+           && requestFloor == SkullCavernElevatorManager.CheckpointForDisplayedFloor(senderFloor);
 }

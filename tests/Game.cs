@@ -1,0 +1,28 @@
+// Drives the stand-in SMAPI console as a user does: the mod is loaded once from the test folder (its mod folder).
+using StardewModdingAPI.Host;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LorvoTix.Tests;
+
+public static class Game
+{
+    private static readonly StringWriter Output = new();
+
+    static Game()
+    {
+        Console.SetOut(Output);
+        GameHost.LoadMod(AppContext.BaseDirectory);
+        GameHost.StartWorld();
+    }
+
+    /// <summary>Runs console lines and returns what they printed.</summary>
+    public static string Run(params string[] lines)
+    {
+        Output.GetStringBuilder().Clear();
+        foreach (string line in lines)
+            GameHost.Run(line);
+        return Output.ToString();
+    }
+}
