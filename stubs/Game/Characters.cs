@@ -53,6 +53,7 @@ public class Farmer : Character
     public bool isEating;
     public string homeLocation;
     public Vector2 lastClick;
+    internal Tool toolBeingUsed;
 
     public Farmer(string name, long id, string home)
     {
@@ -68,7 +69,7 @@ public class Farmer : Character
     public bool isRidingHorse() => false;
 
     public static void useTool(Farmer who)
-        => who.CurrentTool?.DoFunction(who.currentLocation, (int)who.lastClick.X, (int)who.lastClick.Y, 1, who);
+        => (who.toolBeingUsed ?? who.CurrentTool)?.DoFunction(who.currentLocation, (int)who.lastClick.X, (int)who.lastClick.Y, 1, who);
 
     public bool couldInventoryAcceptThisItem(Item item)
         => Items.Count < MaxItems || Items.Any(i => i == null || i.canStackWith(item) && i.Stack + item.Stack <= i.maximumStackSize());
@@ -206,6 +207,7 @@ public class FarmerSprite : AnimatedSprite
             currentAnimationIndex = 0;
             elapsed = 0;
             owner.UsingTool = false;
+            owner.toolBeingUsed = null;
         }
     }
 }

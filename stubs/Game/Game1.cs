@@ -157,6 +157,7 @@ public class Game1
         {
             case Tool tool when !who.UsingTool:
                 tool.lastUser = who;
+                who.toolBeingUsed = tool;
                 who.UsingTool = true;
                 if (!tool.beginUsing(location, (int)who.lastClick.X, (int)who.lastClick.Y, who)) who.UsingTool = false;
                 return true;

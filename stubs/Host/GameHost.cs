@@ -101,7 +101,7 @@ public static class GameHost
             case "screen": Context.ScreenId = Active = I(0); Console.WriteLine($"[screen] {Active}: {Game1.player.Name}"); break;
             case "state": PrintState(); break;
             case "asset": PrintAsset(args[0], args.Length > 1 ? args[1] : null); break;
-            case "api": Console.WriteLine($"[api] {args[0]}: {JsonConvert.SerializeObject(Api.GetType().GetMethod(args[0]).Invoke(Api, args[1..]))}"); break;
+            case "api": Console.WriteLine($"[api] {args[0]}: {JsonConvert.SerializeObject(Api.GetType().GetMethod(args[0]).Invoke(Api, BindingFlags.DoNotWrapExceptions, null, args[1..], null))}"); break;
             default: Console.WriteLine($"Unknown command '{name}'."); break;
         }
     }

@@ -5,7 +5,7 @@ using StardewValley.Objects;
 
 namespace BillboardTV;
 
-/// <summary>The BillboardTV module: runs the Fjord Treasure Trail and adds its channel to every TV.</summary>
+// The BillboardTV module: runs the Fjord Treasure Trail and adds its channel to every TV.
 public sealed class ModEntry : Mod
 {
     private const string ChannelKey = "garnovex.LorvoTix_FjordTreasureTrail";

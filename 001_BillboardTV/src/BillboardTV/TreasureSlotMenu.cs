@@ -5,7 +5,7 @@ using StardewValley.Menus;
 
 namespace BillboardTV;
 
-/// <summary>The Treasure Machine: spends a token on a spin, turns the reels, then collects the reward.</summary>
+// The Treasure Machine: spends a token on a spin, turns the reels, then collects the reward.
 internal sealed class TreasureSlotMenu : IClickableMenu
 {
     private const int FirstStopTick = 60, ReelStopGap = 20;
@@ -31,7 +31,7 @@ internal sealed class TreasureSlotMenu : IClickableMenu
 
     public override void receiveLeftClick(int x, int y, bool playSound = true)
     {
-        if (CanSpin && SpinButton.containsPoint(x, y)) Manager.RequestSpin(this);
+        if (!Busy && SpinButton.containsPoint(x, y)) Manager.RequestSpin(this);
     }
 
     internal void SetWaiting() => Busy = true;

@@ -10,16 +10,16 @@ namespace Stardew.Velrifen.AutomaticGates.Framework
             return Math.Abs(farmerX - gateX) <= 1 && Math.Abs(farmerY - gateY) <= 1;
         }
 
-        // Fence.getDrawSum() adds 100 for a fence on the right, 10 left, 500 below, 1000 above;
-        // a half of a double gate has a post on one side only, and its other half mirrors it.
+        // Fence.getDrawSum() adds 100 for a fence or gate on the right, 10 left, 500 below, 1000 above;
+        // a half of a double gate sees only its other half, which sees it back.
         public static (int XOffset, int YOffset, int DrawSum)? GetCounterpart(int drawSum)
         {
             return drawSum switch
             {
-                10 => (1, 0, 100),
-                100 => (-1, 0, 10),
-                1000 => (0, 1, 500),
-                500 => (0, -1, 1000),
+                100 => (1, 0, 10),
+                10 => (-1, 0, 100),
+                500 => (0, 1, 1000),
+                1000 => (0, -1, 500),
                 _ => null,
             };
         }
