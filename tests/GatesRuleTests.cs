@@ -10,17 +10,17 @@ namespace LorvoTix.Tests;
 public class GatesRuleTests
 {
     [Fact]
-    public void GateSafety_NearbyIsTheGateAndItsEightNeighbours_CounterpartMirrorsTheOnePost()
+    public void GateSafety_NearbyIsTheGateAndItsEightNeighbours_CounterpartIsTheNeighbourThatSeesItBack()
     {
         Assert.True(GateSafetyPolicy.IsNearby(5, 5, 5, 5));
         Assert.True(GateSafetyPolicy.IsNearby(4, 6, 5, 5));
         Assert.False(GateSafetyPolicy.IsNearby(7, 5, 5, 5));
         Assert.False(GateSafetyPolicy.IsNearby(5, 3, 5, 5));
 
-        Assert.Equal((1, 0, 100), GateSafetyPolicy.GetCounterpart(10));
-        Assert.Equal((-1, 0, 10), GateSafetyPolicy.GetCounterpart(100));
-        Assert.Equal((0, 1, 500), GateSafetyPolicy.GetCounterpart(1000));
-        Assert.Equal((0, -1, 1000), GateSafetyPolicy.GetCounterpart(500));
+        Assert.Equal((1, 0, 10), GateSafetyPolicy.GetCounterpart(100));
+        Assert.Equal((-1, 0, 100), GateSafetyPolicy.GetCounterpart(10));
+        Assert.Equal((0, 1, 1000), GateSafetyPolicy.GetCounterpart(500));
+        Assert.Equal((0, -1, 500), GateSafetyPolicy.GetCounterpart(1000));
         Assert.Null(GateSafetyPolicy.GetCounterpart(110));
     }
 

@@ -256,5 +256,6 @@ public class TreasureRuleTests
         Assert.False(window.Accept("s1", 2, out _));
         Assert.True(window.Accept("s2", 1, out revision));
         Assert.Equal(3, revision);
+        Assert.False(window.Accept("s1", 4, out _));
     }
 }

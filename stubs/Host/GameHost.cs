@@ -101,15 +101,25 @@ public static class GameHost
             case "screen": Context.ScreenId = Active = I(0); Console.WriteLine($"[screen] {Active}: {Game1.player.Name}"); break;
             case "state": PrintState(); break;
             case "asset": PrintAsset(args[0], args.Length > 1 ? args[1] : null); break;
-            case "api": Console.WriteLine($"[api] {args[0]}: {JsonConvert.SerializeObject(Api.GetType().GetMethod(args[0]).Invoke(Api, BindingFlags.DoNotWrapExceptions, null, args[1..], null))}"); break;
+            case "api": CallApi(args); break;
             default: Console.WriteLine($"Unknown command '{name}'."); break;
         }
+    }
+
+    // Calls a method of the mod's GetApi(), or of a hosted module's: api [module key] <method> [args].
+    private static void CallApi(string[] args)
+    {
+        object api = Api;
+        if (api.GetType().GetMethod(args[0]) is null)
+            (api, args) = (((IDictionary<string, Mod>)Mod.GetType().GetField("Loaded", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Mod))[args[0]].GetApi(), args[1..]);
+        Console.WriteLine($"[api] {args[0]}: {JsonConvert.SerializeObject(api.GetType().GetMethod(args[0]).Invoke(api, BindingFlags.DoNotWrapExceptions, null, args[1..], null))}");
     }
 
     private static void Walk(int x, int y)
     {
         Farmer player = Game1.player;
-        while (player.TilePoint != new Point(x, y))
+        GameLocation location = player.currentLocation;
+        while (player.TilePoint != new Point(x, y) && player.currentLocation == location)
         {
             Point step = new(Math.Sign(x - player.TilePoint.X), player.TilePoint.X != x ? 0 : Math.Sign(y - player.TilePoint.Y));
             if (!Game1.MovePlayer(step.X, step.Y)) { Console.Write("[walk] blocked; "); break; }
@@ -252,19 +262,19 @@ public static class GameHost
         if (Game1.activeClickableMenu != null) PrintMenu(Game1.activeClickableMenu, "[state] menu: ");
     }
 
-    private static void PrintMenu(IClickableMenu menu, string indent)
+    private static void PrintMenu(IClickableMenu menu, string label, string indent = "")
     {
-        Console.WriteLine($"{indent}{menu.GetType().Name} at {menu.xPositionOnScreen},{menu.yPositionOnScreen} size {menu.width}x{menu.height}");
+        Console.WriteLine($"{indent}{label}{menu.GetType().Name} at {menu.xPositionOnScreen},{menu.yPositionOnScreen} size {menu.width}x{menu.height}");
         foreach (FieldInfo field in menu.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
             object value = field.GetValue(menu);
-            if (value is IClickableMenu child && child != menu) PrintMenu(child, indent + field.Name + ": ");
+            if (value is IClickableMenu child && child != menu) PrintMenu(child, field.Name + ": ", indent + "  ");
+            if (field.Name.StartsWith("hover") && value is string { Length: > 0 } text) Console.WriteLine($"{indent}  {field.Name}: {text}");
             IEnumerable<ClickableComponent> components = value switch { ClickableComponent one => [one], IEnumerable<ClickableComponent> list => list, _ => null };
-            if (value is string text && field.Name.StartsWith("hover") && text != "") Console.WriteLine($"  {field.Name}: {text}");
             if (components != null && field.Name != nameof(IClickableMenu.allClickableComponents))
-                Console.WriteLine($"  {field.Name}: " + string.Join(" ", components.Select(c => $"{c.name}@{c.bounds.Center.X},{c.bounds.Center.Y}")));
+                Console.WriteLine($"{indent}  {field.Name}: " + string.Join(" ", components.Select(c => $"{c.name}@{c.bounds.Center.X},{c.bounds.Center.Y}")));
         }
-        if (menu is GameMenu game) PrintMenu(game.pages[game.currentTab], $"  page {game.currentTab}: ");
+        if (menu is GameMenu game) PrintMenu(game.pages[game.currentTab], $"page {game.currentTab}: ", indent + "  ");
     }
 
     private static void PrintAsset(string name, string? key)

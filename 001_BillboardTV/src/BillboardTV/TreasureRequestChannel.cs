@@ -24,16 +24,22 @@ internal sealed class TreasureRequestChannel
     }
 }
 
-// Host side, per farmhand: refuses replayed or stale sequences of a session and hands out rising revisions.
+// Host side, per farmhand: refuses replayed or stale sequences and earlier sessions, and hands out rising revisions.
 internal sealed class TreasureRequestWindow
 {
+    private readonly HashSet<string> Retired = new();
     private string Session;
     private long Sequence, Revision;
 
     public bool Accept(string session, long sequence, out long revision)
     {
         revision = 0;
-        if (session != Session) (Session, Sequence) = (session, 0);
+        if (session != Session)
+        {
+            if (Retired.Contains(session)) return false;
+            if (Session is not null) Retired.Add(Session);
+            (Session, Sequence) = (session, 0);
+        }
         if (sequence <= Sequence) return false;
         Sequence = sequence;
         revision = ++Revision;
