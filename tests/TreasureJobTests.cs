@@ -56,7 +56,15 @@ public class TreasureJobTests
         who.modData.Remove(K + "PendingReward");
         Game.Run($"warp {who.homeLocation} 2 4", "act 2 3");
         Assert.IsType<TreasureSlotMenu>(Game1.activeClickableMenu);
-        return who.Items.ToList();
+        return Backpack(who, keepTools: false);
+    }
+
+    // Empties the backpack (but for the tools when asked) so the test's items fit; returns what to restore.
+    private static List<Item> Backpack(Farmer who, bool keepTools)
+    {
+        List<Item> items = who.Items.ToList();
+        who.Items.RemoveAll(item => !keepTools || item is not Tool);
+        return items;
     }
 
     private static void FillBackpack(Farmer who)
@@ -102,7 +110,7 @@ public class TreasureJobTests
     {
         Game.Run("screen 0", "close");
         if (Game1.timeOfDay > 640) Game.Run("sleep");
-        List<Item> items = Host.Items.ToList();
+        List<Item> items = Backpack(Host, keepTools: true);
         Game.Run("time 640", "give (O)472 3", "give (T)BambooPole");
         Hunt(Host, "T001", "P001", "T002", "L001", "T004", "O001", "B001", "T003", "N001", "M001", "T005", "I001");
         int tokens = Tokens(Host), luck = Host.experiencePoints[Farmer.luckSkill];
@@ -135,7 +143,9 @@ public class TreasureJobTests
         if (Game1.timeOfDay > 1300) Game.Run("sleep");
         Hunt(Host, "P001", "O001");
         int tokens = Tokens(Host);
+        List<Item> items = Backpack(Host, keepTools: true);
         string refused = Game.Run("give (O)477", "warp Farm 8 24", "hold (T)Hoe", "use 8 25", "tick 60", "hold (O)477", "use 8 25");
+        Restore(Host, items);
         Assert.Contains("This clue needs Parsnip Seeds.", refused);
         Assert.Equal((0, 0), (State(Host).Step, State(Host).PlantProgress));
 
@@ -186,19 +196,17 @@ public class TreasureJobTests
     [Fact]
     public void ValidationApi_ReportsComputedStatus_PassedOnTheLoadedWorld()
     {
-        Game.Run("screen 0", "close");
-        var loaded = (IDictionary<string, Mod>)typeof(LorvoTix.ModEntry).GetField("Loaded", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameHost.Mod);
-        object api = loaded["BillboardTV"].GetApi();
-        object Call(string method) => api.GetType().GetMethod(method).Invoke(api, null);
-
-        var status = (IDictionary<string, string>)Call("GetValidationStatus");
-        Assert.Equal(("PASSED", "12", "12"), (status["State"], status["RunnableTargetCount"], status["TriggerableTargetCount"]));
-        Assert.True((bool)Call("ValidateAllClues"));
+        string passed = Game.Run("screen 0", "close", "api BillboardTV GetValidationStatus", "api BillboardTV ValidateAllClues");
         Host.modData[K + "PendingReward"] = "{";
-        status = (IDictionary<string, string>)Call("GetValidationStatus");
-        bool allClues = (bool)Call("ValidateAllClues");
+        string failed = Game.Run("api BillboardTV GetValidationStatus", "api BillboardTV ValidateAllClues");
         Host.modData.Remove(K + "PendingReward");
-        Assert.Equal(("FAILED", "False", false), (status["State"], status["PendingRewardsValid"], allClues));
+        Assert.Contains("{\"State\":\"PASSED\",\"CatalogCount\":\"12\"", passed);
+        Assert.Contains("\"RunnableTargetCount\":\"12\"", passed);
+        Assert.Contains("\"TriggerableTargetCount\":\"12\"", passed);
+        Assert.Contains("[api] ValidateAllClues: true", passed);
+        Assert.Contains("{\"State\":\"FAILED\"", failed);
+        Assert.Contains("\"PendingRewardsValid\":\"False\"", failed);
+        Assert.Contains("[api] ValidateAllClues: false", failed);
     }
 
     [Fact]
@@ -280,7 +288,7 @@ public class TreasureJobTests
         } while (held.Reward.Gold > 0);
         FillBackpack(Host);
         string refused = Game.Run("tick 200");
-        Restore(Host, items);
+        Host.Items.Clear();
         Assert.Contains("Make room in your backpack, then spin again to collect the reserved reward.", refused);
         Assert.Equal(held, Pending(Host));
 
