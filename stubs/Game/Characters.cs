@@ -28,7 +28,7 @@ public class Character
 
 public class Farmer : Character
 {
-    public const int farmingSkill = 0, fishingSkill = 1, foragingSkill = 2, miningSkill = 3, combatSkill = 4, luckSkill = 5;
+    public const int luckSkill = 5;
     public long UniqueMultiplayerID { get; set; }
     public bool isUnclaimedFarmhand => false;
     public bool IsDedicatedPlayer => false;

@@ -25,20 +25,12 @@ public abstract class IClickableMenu
 
     public virtual void draw(SpriteBatch b) { }
     public virtual void receiveLeftClick(int x, int y, bool playSound = true) { }
-    public virtual void receiveRightClick(int x, int y, bool playSound = true) { }
     public virtual void performHoverAction(int x, int y) { }
     public virtual void receiveGamePadButton(Buttons button) { }
-    public virtual void receiveKeyPress(Keys key) { }
     public virtual void update(GameTime time) { }
     public virtual bool readyToClose() => true;
-    public bool isWithinBounds(int x, int y) => x >= xPositionOnScreen && x < xPositionOnScreen + width && y >= yPositionOnScreen && y < yPositionOnScreen + height;
     public IClickableMenu GetChildMenu() => _childMenu;
-    public void SetChildMenu(IClickableMenu menu) => _childMenu = menu;
     public void drawMouse(SpriteBatch b, bool ignore_transparency = false, int cursor = -1) { }
-    public void exitThisMenu(bool playSound = true)
-    {
-        if (Game1.activeClickableMenu == this) Game1.exitActiveMenu();
-    }
 }
 
 public class ClickableComponent

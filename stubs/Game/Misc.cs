@@ -15,9 +15,7 @@ namespace StardewValley
 
     public class WorldDate(int year, Season season, int dayOfMonth)
     {
-        public int Year => year;
         public Season Season => season;
-        public int DayOfMonth => dayOfMonth;
         public int TotalDays => ((year - 1) * 4 + (int)season) * 28 + dayOfMonth - 1;
     }
 
@@ -44,7 +42,7 @@ namespace StardewValley
 
     public class HUDMessage(string message, int whatType)
     {
-        public const int achievement_type = 1, newQuest_type = 2, error_type = 3, stamina_type = 4, health_type = 5;
+        public const int newQuest_type = 2, error_type = 3;
         public string message = message;
         public int whatType = whatType;
     }
@@ -163,7 +161,6 @@ namespace StardewValley.ItemTypeDefinitions
     {
         public string ItemId => itemId;
         public string QualifiedItemId => typeId + itemId;
-        public string InternalName => displayName;
         public string DisplayName => displayName;
         public Texture2D GetTexture() => null;
         public Rectangle GetSourceRect(int offset = 0, int? spriteIndex = null) => new(0, 0, 16, typeId == "(BC)" ? 32 : 16);

@@ -7,7 +7,6 @@ public abstract class NetFieldBase<T, TSelf> where TSelf : NetFieldBase<T, TSelf
     public NetFieldBase() { }
     public NetFieldBase(T value) { this.value = value; }
     public T Value { get => value; set => this.value = value; }
-    public void Set(T newValue) => value = newValue;
     public override string ToString() => value?.ToString();
 }
 
