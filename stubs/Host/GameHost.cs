@@ -85,7 +85,7 @@ public static class GameHost
             case "use": Press([SButton.MouseLeft], T(0)); break;
             case "pad": Press([ToSButton(Enum.Parse<Buttons>(args[0]))], null); break;
             case "give": Console.WriteLine(player.addItemToInventoryBool(ItemRegistry.Create(args[0], args.Length > 1 ? I(1) : 1)) ? $"[give] {args[0]}" : "[give] inventory full"); break;
-            case "hold": player.CurrentToolIndex = int.TryParse(args[0], out int slot) ? slot : player.Items.FindIndex(item => item?.QualifiedItemId == args[0] || item?.ItemId == args[0]); break;
+            case "hold": player.CurrentToolIndex = int.TryParse(args[0], out int slot) && slot < player.Items.Count ? slot : player.Items.FindIndex(item => item?.QualifiedItemId == args[0] || item?.ItemId == args[0]); break;
             case "place": Place(ItemRegistry.Create(args[0]), T(1)); break;
             case "sit": player.isSitting.Value = true; break;
             case "time": AdvanceTime(I(0)); break;
