@@ -138,15 +138,8 @@ public class FarmAnimal : Character
 {
     public readonly NetLong myID = new();
     public readonly NetBool wasPet = new();
-    public readonly NetString type = new();
-    public long ownerID;
 
-    public FarmAnimal(string type, long id, long ownerID)
-    {
-        this.type.Value = type;
-        myID.Value = id;
-        this.ownerID = ownerID;
-    }
+    public FarmAnimal(string type, long id, long ownerID) => myID.Value = id;
 }
 
 public class Friendship

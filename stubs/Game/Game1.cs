@@ -212,7 +212,7 @@ public class Game1
         World.MoveNpcs();
     }
 
-    /// <summary>Stand-in: the next morning (6:00); crops grow, dirt dries, farmers wake at home.</summary>
+    /// <summary>Stand-in: the next morning (6:00); dirt dries, farmers wake at home.</summary>
     public static void NewDay()
     {
         if (++dayOfMonth > 28)

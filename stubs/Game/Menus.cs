@@ -54,7 +54,7 @@ public class ClickableComponent
 
 public class GameMenu : IClickableMenu
 {
-    public const int inventoryTab = 0, skillsTab = 1, socialTab = 2, mapTab = 3, craftingTab = 4, animalsTab = 5, powersTab = 6, collectionsTab = 7, optionsTab = 8, exitTab = 9;
+    public const int inventoryTab = 0, exitTab = 9;
     private static readonly string[] TabNames = ["inventory", "skills", "social", "map", "crafting", "animals", "powers", "collections", "options", "exit"];
     public int currentTab;
     public List<ClickableComponent> tabs = new();
@@ -70,7 +70,7 @@ public class GameMenu : IClickableMenu
             {
                 myID = 12340 + i, leftNeighborID = i > 0 ? 12339 + i : -1, rightNeighborID = i < TabNames.Length - 1 ? 12341 + i : -1
             });
-            pages.Add(i == inventoryTab ? new InventoryPage(xPositionOnScreen, yPositionOnScreen, width, height) : new GameMenuPage(TabNames[i], xPositionOnScreen, yPositionOnScreen, width, height));
+            pages.Add(i == inventoryTab ? new InventoryPage(xPositionOnScreen, yPositionOnScreen, width, height) : new GameMenuPage(xPositionOnScreen, yPositionOnScreen, width, height));
         }
     }
 
@@ -105,10 +105,7 @@ public class GameMenu : IClickableMenu
 }
 
 /// <summary>Stand-in of the game menu pages the project never names (skills, social, map, ...).</summary>
-public class GameMenuPage(string name, int x, int y, int width, int height) : IClickableMenu(x, y, width, height)
-{
-    public readonly string Name = name;
-}
+public class GameMenuPage(int x, int y, int width, int height) : IClickableMenu(x, y, width, height);
 
 public class InventoryMenu : IClickableMenu
 {
@@ -181,19 +178,16 @@ public class InventoryPage : IClickableMenu
 
 public class DialogueBox : IClickableMenu
 {
-    public List<string> dialogues = new();
     public List<Response> responses = new();
     public bool isQuestion;
 
     public DialogueBox(string dialogue) : base(0, 0, 1200, 384)
     {
-        dialogues.Add(dialogue);
         Console.WriteLine("[dialogue] " + dialogue.Replace("^", Environment.NewLine));
     }
 
     public DialogueBox(string dialogue, List<Response> responses, int width = 1200) : base(0, 0, width, 384)
     {
-        dialogues.Add(dialogue);
         this.responses = responses;
         isQuestion = true;
         Console.WriteLine("[question] " + dialogue.Replace("^", Environment.NewLine));
