@@ -1,4 +1,5 @@
-using System.Globalization;
+using System;
+using Microsoft.Xna.Framework;
 
 namespace Stardew.Velrifen.AutomaticGates.Framework
 {
@@ -7,20 +8,26 @@ namespace Stardew.Velrifen.AutomaticGates.Framework
 
     public static class GateKeyParser
     {
+        // The coordinates are read by ModEntry.GetVector2, the module's own invariant-culture reader.
         public static bool TryParse(string key, out GateKeyData parsed)
         {
             parsed = default;
             int bar = key.IndexOf('|');
-            string[] xy = bar < 0 ? [] : key[..bar].Split(',');
-            if (xy.Length != 2
-                || !float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
-                || !float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            if (bar < 0)
             {
                 return false;
             }
 
-            parsed = new GateKeyData(key[(bar + 1)..], x, y);
-            return true;
+            try
+            {
+                Vector2 tile = ModEntry.GetVector2(key[..bar]);
+                parsed = new GateKeyData(key[(bar + 1)..], tile.X, tile.Y);
+                return true;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
         }
     }
 }
