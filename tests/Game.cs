@@ -25,4 +25,12 @@ public static class Game
             GameHost.Run(line);
         return Output.ToString();
     }
+
+    /// <summary>The farmhand on screen 1, joined by the first test that needs one (the world is shared).</summary>
+    public static StardewValley.Farmer Farmhand()
+    {
+        if (StardewValley.Game1.getOnlineFarmers().Count() < 2)
+            Run("join Sam");
+        return StardewValley.Game1.getOnlineFarmers().ElementAt(1);
+    }
 }

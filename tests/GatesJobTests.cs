@@ -19,9 +19,7 @@ public class GatesJobTests
     {
         ModConfig config = Gates().Config;
         int delay = config.GateDelay;
-        if (Game1.getOnlineFarmers().Count() < 2)
-            Game.Run("join Gatehand");
-        string handHome = Game1.getOnlineFarmers().ElementAt(1).homeLocation;
+        string handHome = Game.Farmhand().homeLocation;
         try
         {
             config.GateDelay = 0;

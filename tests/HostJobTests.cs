@@ -106,7 +106,7 @@ public class HostJobTests
     [Fact]
     public void Job6_SpawnPanSpot_OnVisibleWaterAndEachConsoleRefusal()
     {
-        JoinOnce();
+        Game.Farmhand();
         string output = Game.Run("warp Mountain 15 16", "tf_spawn_pan_spot", "tf_spawn_pan_spot here", "warp Beach 15 5", "tf_spawn_pan_spot", "warp FarmHouse 5 9", "tf_spawn_pan_spot", "screen 1", "tf_spawn_pan_spot", "screen 0");
         Assert.Contains("[LorvoTix] [Info] Spawned a panning spot at Mountain (15, 14).", output);
         Assert.Equal(new Point(15, 14), Game1.getLocationFromName("Mountain").orePanPoint.Value);
@@ -185,7 +185,7 @@ public class HostJobTests
     [Fact]
     public void SkullCavernProgress_FarmhandCheckpointStored_ForeignDayOrFloorRefused()
     {
-        JoinOnce();
+        Game.Farmhand();
         Game.Run("sleep", "screen 1", "warp UndergroundMine135 6 6");
         Assert.Equal($"{Game1.Date.TotalDays}:15", Progress);
         string refused = $"{Warn}Ignored an invalid Skull Cavern elevator progress request from player {Game1.player.UniqueMultiplayerID}.";
@@ -214,12 +214,6 @@ public class HostJobTests
         IDictionary<string, string> preflight = ((ValidationApi)host.GetApi()!).Preflight("qol");
         Assert.Equal("FAILED", preflight["State"]);
         return preflight["Failures"];
-    }
-
-    private static void JoinOnce()
-    {
-        if (Game1.getAllFarmers().Count() < 2)
-            Game.Run("join Bob");
     }
 
     private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;

@@ -23,9 +23,9 @@ public class TreasureJobTests
 
     private static Farmer Farmhand()
     {
-        if (Game1.getOnlineFarmers().Count() < 2) Game.Run("join Sam");
+        Farmer farmhand = Game.Farmhand();
         Game.Run("tick 60");
-        return Game1.getOnlineFarmers().First(who => who != Host);
+        return farmhand;
     }
 
     private static void Hunt(Farmer who, params string[] ids) => Save(who, new TreasureHuntState { Day = Game1.Date.TotalDays, TargetIds = [.. ids] });
