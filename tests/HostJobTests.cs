@@ -28,8 +28,8 @@ public class HostJobTests
     {
         ModEntry mod = Assert.IsType<ModEntry>(GameHost.Mod);
         Dictionary<string, Mod> loaded = Field<Dictionary<string, Mod>>(mod, "Loaded");
-        Assert.Equal(["Stardew.Velrifen.AutomaticGates.ModEntry", "BillboardTV.ModEntry"], loaded.Values.Select(module => module.GetType().FullName));
-        Assert.Equal(["AutomaticGates", "BillboardTV"], loaded.Keys);
+        Assert.Equal(["Stardew.Velrifen.AutomaticGates.ModEntry", "BillboardTV.ModEntry", "BiggerBackpack.ModEntry", "FriendsForever.ModEntry", "DestroyableBushes.ModEntry", "BetterRanching.ModEntry"], loaded.Values.Select(module => module.GetType().FullName));
+        Assert.Equal(["AutomaticGates", "BillboardTV", "BiggerBackpack", "FriendsForever", "DestroyableBushes", "BetterRanching"], loaded.Keys);
         Assert.All(loaded.Values, module => Assert.True(module.Helper == mod.Helper && module.Monitor == mod.Monitor && module.ModManifest == mod.ModManifest));
         Assert.Empty(Field<Dictionary<string, string>>(mod, "Failures"));
         MethodBase[] features = [AccessTools.Method(typeof(MineShaft), "resetLocalState"), AccessTools.Method(typeof(HoeDirt), nameof(HoeDirt.isPassable)), AccessTools.Method(typeof(GameLocation), nameof(GameLocation.lockedDoorWarp)), AccessTools.Constructor(typeof(InventoryPage), [typeof(int), typeof(int), typeof(int), typeof(int)])];
@@ -134,20 +134,28 @@ public class HostJobTests
     [Fact]
     public void Job9_ValidationApi_ReportsComputedState()
     {
-        Game.Run("warp Farm 5 8");
-        string output = Game.Run("api GetTestSuiteIds", "api Preflight qol");
+        Game.Farmhand();
+        string output = Game.Run("tick 60", "api GetTestSuiteIds", "api Preflight qol", "screen 1", "api Setup qol", "screen 0", "warp Town 20 20", "api Setup qol", "api Verify qol", "api Cleanup qol");
         Assert.Contains("[api] GetTestSuiteIds: [\"qol\"]", output);
-        Assert.Contains("[api] Preflight: {\"State\":\"READY\",\"Expected\":\"AutomaticGates,BillboardTV\",\"Loaded\":\"AutomaticGates,BillboardTV\",\"Failures\":\"\"}", output);
-        Assert.Equal("BiggerBackpack isn't loaded.", Assert.Throws<InvalidOperationException>(() => Game.Run("api Setup qol")).Message);
+        Assert.Contains("[api] Preflight: {\"State\":\"READY\",\"Expected\":\"AutomaticGates,BillboardTV,BiggerBackpack,FriendsForever,DestroyableBushes,BetterRanching\",\"Loaded\":\"AutomaticGates,BillboardTV,BiggerBackpack,FriendsForever,DestroyableBushes,BetterRanching\",\"Failures\":\"\"}", output);
+        Assert.Contains("[api] Setup: {\"State\":\"FAILED\",\"Message\":\"QoL validation requires the host to load a disposable save.\"}", output);
+        Assert.Contains("[api] Setup: {\"State\":\"READY\"", output);
         ValidationApi api = (ValidationApi)GameHost.Api!;
-        typeof(ValidationApi).GetMethod("ValidatePierresGeneralStore", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(api, null);
-        Assert.All(Field<SkullCavernElevatorManager>(api, "SkullCavernElevator").GetValidationStatus().Values, Assert.True);
-        output = Game.Run("api Verify qol", "api Cleanup qol");
-        foreach (string check in new[] { "PierreWednesdayDoorPatch", "PierreNineAmSeedShopDoor", "PierreCounterClosedWhenAway", "PierreSundaySeedShopStop" })
-            Assert.Contains($"\"{check}\":\"True\"", output);
-        Assert.Contains("\"FixtureLocation\":\"Farm\"", output);
-        Assert.Contains("\"State\":\"FAILED\"", output);
+        string[] passed = ["BiggerBackpack48Slots", "BiggerBackpackCapacity", "AutomaticGateOpenClose", "FriendsForeverNpc", "DestroyableBush", "PierreWednesdayDoorPatch", "PierreNineAmSeedShopDoor", "PierreCounterClosedWhenAway", "PierreSundaySeedShopStop", "UpgradeRecipePolicy", "BillboardTVGameplay"];
+        Dictionary<string, bool> gameplay = Field<Dictionary<string, bool>>(api, "Gameplay");
+        Assert.All(passed.Concat(gameplay.Keys.Where(check => check.Contains('.'))), check => Assert.Contains($"\"{check}\":\"True\"", output));
+        foreach (string check in new[] { "DestroyableBushAuthority", "FriendsForeverHomesteadAnimals", "FastAnimationsGameplay", "GardenPotOptionsGameplay", "PrismaticToolsGameplay", "ZoomLevelGameplay" })
+            Assert.Contains($"\"{check}\":\"False\"", output);
+        Assert.Contains("\"FixtureLocation\":\"Town\"", output);
+        Assert.Contains("\"State\":\"FAILED\",\"Expected\"", output);
         Assert.Contains("[api] Cleanup: null", output);
+        int asked = 0;
+        Func<bool> ask = () => ++asked < 0;
+        api.DrawHeartBubble(null!, Game1.player, ask);
+        api.DrawHeartBubble(null!, 0, 0, 64, ask);
+        api.DrawItemBubble(null!, 0, 0, 64, false, 24, ask, ask);
+        api.DrawItemBubble(null!, new FarmAnimal("White Chicken", 1, 1), true);
+        Assert.Equal(4, asked);
     }
 
     [Fact]

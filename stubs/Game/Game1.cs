@@ -44,7 +44,7 @@ public class Game1
         }
     }
     public static SpriteBatch spriteBatch;
-    public static Texture2D staminaRect, mouseCursors, menuTexture;
+    public static Texture2D staminaRect, mouseCursors, menuTexture, objectSpriteSheet;
     public static SpriteFont smallFont, dialogueFont;
     public static Color textColor = new(34, 17, 34);
     public static GameTime currentGameTime = new();

@@ -8,7 +8,7 @@ namespace LorvoTix;
 /// <summary>The LorvoTix host: applies its own features on one Harmony instance and hosts the module assemblies beside it.</summary>
 public sealed class ModEntry : Mod
 {
-    private static readonly ModuleDefinition[] Definitions = [new("AutomaticGates", "AutomaticGates.dll"), new("BillboardTV", "BillboardTV.dll")];
+    private static readonly ModuleDefinition[] Definitions = [new("AutomaticGates", "AutomaticGates.dll"), new("BillboardTV", "BillboardTV.dll"), new("BiggerBackpack", "BiggerBackpack.dll"), new("FriendsForever", "FriendsForever.dll"), new("DestroyableBushes", "DestroyableBushes.dll"), new("BetterRanching", "BetterRanching.dll")];
     private readonly Dictionary<string, Mod> Loaded = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> Failures = new(StringComparer.Ordinal);
     private SkullCavernElevatorManager SkullCavernElevator = null!;
