@@ -30,7 +30,8 @@ public sealed class BetterRanchingApi
         bool item = displayItem() && produceIcon >= 0, heart = displayHeart();
         if (!item && !heart) return;
         Vector2 local = Game1.GlobalToLocal(Game1.viewport, new Vector2(xPosition + spriteWidth / 2f, yPosition - (isShortTarget ? 16 : 64)));
-        Rectangle bubble = new((int)local.X - 24, (int)local.Y - (item && heart ? 88 : 48), 48, item && heart ? 88 : 48);
+        int height = item && heart ? 88 : 48;
+        Rectangle bubble = new((int)local.X - 24, (int)local.Y - height, 48, height);
         spriteBatch.Draw(Game1.staminaRect, bubble, Color.Black);
         spriteBatch.Draw(Game1.staminaRect, new Rectangle(bubble.X + 2, bubble.Y + 2, bubble.Width - 4, bubble.Height - 4), Color.White);
         if (item) spriteBatch.Draw(Game1.objectSpriteSheet, new Rectangle(bubble.X + 8, bubble.Y + 8, 32, 32), Game1.getSourceRectForStandardTileSheet(Game1.objectSpriteSheet, produceIcon), Color.White);
