@@ -326,8 +326,9 @@ namespace Stardew.Velrifen.AutomaticGates
                     ProcessPendingCloses();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Monitor.LogOnce($"Automatic gates failed to open or close gates: {ex}", LogLevel.Error);
             }
         }
 
@@ -603,8 +604,9 @@ namespace Stardew.Velrifen.AutomaticGates
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Monitor.Log($"Automatic gates failed to update the gate list: {ex}", LogLevel.Error);
             }
         }
 
@@ -675,8 +677,9 @@ namespace Stardew.Velrifen.AutomaticGates
                 //Write config file for changes
                 Helper.WriteConfig(config);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Monitor.Log($"Automatic gates failed to change the ignored gate tiles: {ex}", LogLevel.Error);
             }
         }
 

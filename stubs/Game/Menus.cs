@@ -11,7 +11,7 @@ public abstract class IClickableMenu
 {
     public static int borderWidth = 32, spaceToClearTopBorder = 96, spaceToClearSideBorder = 16, tabYPositionRelativeToMenuY = -48;
     public int xPositionOnScreen, yPositionOnScreen, width, height;
-    public List<ClickableComponent> allClickableComponents = new();
+    public List<ClickableComponent> allClickableComponents; // null until the menu fills it, as in the game
     protected IClickableMenu _childMenu;
 
     protected IClickableMenu() { }
@@ -71,6 +71,7 @@ public class GameMenu : IClickableMenu
                 myID = 12340 + i, leftNeighborID = i > 0 ? 12339 + i : -1, rightNeighborID = i < TabNames.Length - 1 ? 12341 + i : -1
             });
             pages.Add(i == inventoryTab ? new InventoryPage(xPositionOnScreen, yPositionOnScreen, width, height) : new GameMenuPage(xPositionOnScreen, yPositionOnScreen, width, height));
+            pages[i].allClickableComponents = new();
         }
     }
 

@@ -22,6 +22,7 @@ internal sealed class TreasureSlotMenu : IClickableMenu
     {
         Manager = manager;
         Tokens = manager.GetVisibleTokenCount();
+        allClickableComponents = [];
         for (int i = 0; i < Reels.Length; i++)
             allClickableComponents.Add(Reels[i] = new ClickableComponent(new Rectangle(xPositionOnScreen + 128 + i * 144, yPositionOnScreen + 128, 96, 96), TreasureEconomy.GetSpinningReelSymbols()[i]));
         allClickableComponents.Add(SpinButton = new ClickableComponent(new Rectangle(xPositionOnScreen + 224, yPositionOnScreen + 320, 192, 80), "spin", "Spin"));

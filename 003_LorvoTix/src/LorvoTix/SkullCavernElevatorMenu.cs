@@ -16,6 +16,7 @@ internal sealed class SkullCavernElevatorMenu : IClickableMenu
         : base(Game1.uiViewport.Width / 2 - 320, Game1.uiViewport.Height / 2 - 160, 640, 320)
     {
         this.Title = translation.Get("elevator.title");
+        this.allClickableComponents = [];
         for (int floor = 5, i = 0; floor <= checkpoint; floor += 5, i++)
         {
             ClickableComponent button = new(new Rectangle(this.xPositionOnScreen + 32 + i % 8 * 72, this.yPositionOnScreen + 96 + i / 8 * 72, 64, 64), floor.ToString(), floor.ToString()) { myID = floor };
