@@ -5,7 +5,7 @@ public static class Program
 {
     public static void Main(string[] args)
     {
-        GameHost.LoadMod(args.Length > 0 ? args[0] : "003_LorvoTix/bin/Debug/net10.0");
+        GameHost.LoadMod(args.Length > 0 ? args[0] : "LorvoTix/bin/Debug/net10.0");
         GameHost.StartWorld();
         for (string? line; (line = Console.ReadLine()) != null;)
         {
