@@ -51,7 +51,7 @@ namespace Stardew.Velrifen.AutomaticGates
         internal bool ValidateAutomaticGate()
         {
             GameLocation location = Game1.currentLocation;
-            Vector2 gateTile = FindValidationTile(location, ((Character)Game1.player).Tile, false);
+            Vector2 gateTile = FindValidationTile(location, Game1.player.Tile, false);
             Vector2 availableFarmerTile = FindValidationTile(location, gateTile, true);
             Fence gate = new(gateTile, "322", true);
             Vector2 upperPost = gateTile + new Vector2(0f, -1f);
@@ -79,28 +79,28 @@ namespace Stardew.Velrifen.AutomaticGates
             }
             RebuildGateIndex();
 
-            Vector2 originalFarmerPosition = ((Character)Game1.player).Position;
+            Vector2 originalFarmerPosition = Game1.player.Position;
             int originalGateDelay = config.GateDelay;
             try
             {
                 config.GateDelay = 0;
-                ((Character)Game1.player).Position = (gateTile + new Vector2(-1f, 0f)) * 64f;
+                Game1.player.Position = (gateTile + new Vector2(-1f, 0f)) * Game1.tileSize;
                 AutoGateMechanic();
                 bool opensInitially = gate.isPassable() || gate.gatePosition.Value == 88;
 
                 config.GateDelay = 1000;
-                ((Character)Game1.player).Position = availableFarmerTile * 64f;
+                Game1.player.Position = availableFarmerTile * Game1.tileSize;
                 AutoGateMechanic();
                 bool closeIsScheduled = pendingCloses.ContainsKey(gateKey);
 
-                ((Character)Game1.player).Position = (gateTile + new Vector2(-1f, 0f)) * 64f;
+                Game1.player.Position = (gateTile + new Vector2(-1f, 0f)) * Game1.tileSize;
                 AutoGateMechanic();
                 bool remainsOpenDuringApproach = !pendingCloses.ContainsKey(gateKey);
                 CloseGate(gateIndex[gateKey], gate, Game1.player, location);
 
                 bool closesFinally = gate.isPassable();
                 config.GateDelay = 0;
-                ((Character)Game1.player).Position = availableFarmerTile * 64f;
+                Game1.player.Position = availableFarmerTile * Game1.tileSize;
                 AutoGateMechanic();
                 bool reopensWhenClear = !gate.isPassable();
 
@@ -113,7 +113,7 @@ namespace Stardew.Velrifen.AutomaticGates
             finally
             {
                 config.GateDelay = originalGateDelay;
-                ((Character)Game1.player).Position = originalFarmerPosition;
+                Game1.player.Position = originalFarmerPosition;
                 location.objects.Remove(upperPost);
                 location.objects.Remove(gateTile);
                 location.objects.Remove(lowerPost);

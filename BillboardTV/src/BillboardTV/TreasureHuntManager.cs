@@ -867,7 +867,7 @@ internal sealed class TreasureHuntManager
         }
         int missing = state.Step - rewarded;
         if (missing <= 0) return;
-        Game1.player.gainExperience(StardewValley.Farmer.luckSkill, missing * 50);
+        Game1.player.gainExperience(StardewValley.Farmer.luckSkill, missing * TreasureEconomy.HintLuckExperience);
         Game1.player.modData[LuckExperienceReceiptKey] = $"{state.Day}:{state.Step}";
     }
 
@@ -1139,7 +1139,7 @@ internal sealed class TreasureHuntManager
 
         string[] seasons = ["spring", "summer", "fall", "winter"];
         bool rewardPoolsExpanded = TreasureEconomy.GetAllRewards().Count == 71
-            && Enum.GetValues<TreasureRewardTier>().Sum(TreasureEconomy.GetTierWeight) == 10000
+            && Enum.GetValues<TreasureRewardTier>().Sum(TreasureEconomy.GetTierWeight) == TreasureEconomy.TierRollScale
             && Enum.GetValues<TreasureRewardTier>().All(tier => seasons.All(season =>
                 TreasureEconomy.GetRewardPool(tier, season).Count > 0));
         bool economyTiersValid = rewardPoolsExpanded && TreasureEconomy.GetAllRewards().All(reward =>

@@ -61,8 +61,7 @@ public sealed partial class ValidationApi
         this.Gameplay["BiggerBackpack48Slots"] = Game1.player.MaxItems == 48 && Game1.player.Items.Count >= 48;
         this.Gameplay["BiggerBackpackCapacity"] = Game1.player.MaxItems == 48 && Game1.player.Items.Count >= 48;
 
-        bool GateOpenClose = this.InvokeApiBool("AutomaticGates", "ValidateOpenAndClose");
-        this.Gameplay["AutomaticGateOpenClose"] = GateOpenClose;
+        this.Gameplay["AutomaticGateOpenClose"] = this.InvokeApiBool("AutomaticGates", "ValidateOpenAndClose");
 
         // 2. Friends Forever: an ordinary NPC and Homestead animals keep friendship progress at day end.
         NPC robin = Game1.getCharacterFromName("Robin", true) ?? throw new InvalidOperationException("Robin wasn't available for Friends Forever validation.");
@@ -116,12 +115,8 @@ public sealed partial class ValidationApi
         // 5. Quality-of-life upgrade recipe contract.
         Dictionary<string, string> craftingRecipes = DataLoader.CraftingRecipes(Game1.content);
         this.Gameplay["UpgradeRecipePolicy"] = CraftingRecipePolicy.HasExpectedRecipes(craftingRecipes);
-        foreach (KeyValuePair<string, string> expectedPrefix in CraftingRecipePolicy.ExpectedIngredientPrefixes)
-        {
-            string recipeName = expectedPrefix.Key;
-            string prefix = expectedPrefix.Value;
+        foreach ((string recipeName, string prefix) in CraftingRecipePolicy.ExpectedIngredientPrefixes)
             this.ModuleDiagnostics[$"UpgradeRecipes.{recipeName}"] = prefix;
-        }
 
         // 6-10. Restored modules expose compact game-state checks used by the host suite.
         foreach (string moduleKey in new[] { "BillboardTV", "FastAnimations", "GardenPotOptions", "PrismaticTools", "ZoomLevel" })

@@ -109,13 +109,13 @@ internal sealed class SkullCavernElevatorManager
             return;
 
         var update = e.ReadAs<ProgressUpdate>();
-        var sender_ = Game1.getOnlineFarmers().FirstOrDefault(candidate => candidate.UniqueMultiplayerID == e.FromPlayerID);
-        var mine = sender_?.currentLocation as MineShaft;
+        var senderFarmer = Game1.getOnlineFarmers().FirstOrDefault(candidate => candidate.UniqueMultiplayerID == e.FromPlayerID);
+        var mine = senderFarmer?.currentLocation as MineShaft;
         var isSkullFloor = mine is not null && IsSkullFloor(mine);
         var floor = isSkullFloor ? mine!.mineLevel - 120 : -1;
 
         // Checkpoints must belong to the current day and match the Skull Cavern floor the sender is on.
-        if (!SkullCavernProgressRequestPolicy.IsValid(sender_ is not null, isSkullFloor, floor, update.Day, Game1.Date.TotalDays, update.Floor))
+        if (!SkullCavernProgressRequestPolicy.IsValid(senderFarmer is not null, isSkullFloor, floor, update.Day, Game1.Date.TotalDays, update.Floor))
         {
             Monitor.Log($"Ignored an invalid Skull Cavern elevator progress request from player {e.FromPlayerID}.", LogLevel.Warn);
             return;
