@@ -1,4 +1,4 @@
-// Job tests of AutomaticGates (002), through the module the LorvoTix host loaded into the stand-in console world.
+// Console tests of AutomaticGates, through the module the LorvoTix host loaded into the stand-in console world.
 using System.Reflection;
 using AutomaticGates.Framework;
 using Microsoft.Xna.Framework;
@@ -12,7 +12,7 @@ using GatesMod = Stardew.Velrifen.AutomaticGates.ModEntry;
 
 namespace LorvoTix.Tests;
 
-public class GatesJobTests
+public class GatesConsoleTests
 {
     [Fact]
     public void Gate_OpensBesideTheHost_ClosesAtOnceOrAfterTheDelay_StaysOpenBesideAFarmhand()

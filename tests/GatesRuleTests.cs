@@ -1,4 +1,4 @@
-// Rule tests of AutomaticGates (002): nearness, double-gate halves, close delay and the stored gate key.
+// Rule tests of AutomaticGates: nearness, double-gate halves, close delay and the stored gate key.
 using System.Globalization;
 using Microsoft.Xna.Framework;
 using Stardew.Velrifen.AutomaticGates.Framework;

@@ -14,17 +14,17 @@ using Xunit;
 
 namespace LorvoTix.Tests;
 
-/// <summary>The host's jobs 1-10 through the mod as the stand-in console loads it, then the failure paths they rest on.</summary>
-public class HostJobTests
+/// <summary>The host's features through the mod as the stand-in console loads it, then the failure paths they rest on.</summary>
+public class HostConsoleTests
 {
     private const string Warn = "[LorvoTix] [Warn] ";
     private static string Progress => Game1.MasterPlayer.modData["garnovex.LorvoTix/SkullCavernElevator"];
     private static IList<Item> PanSlot => Game1.player.team.GetOrCreateGlobalInventory(PanUsePolicy.GetInventoryId(Game1.player.UniqueMultiplayerID));
 
-    public HostJobTests() => Game.Run("screen 0", "close");
+    public HostConsoleTests() => Game.Run("screen 0", "close");
 
     [Fact]
-    public void Job1_Start_AppliesFeaturesOnOneHarmonyAndHostsModules()
+    public void Start_AppliesFeaturesOnOneHarmonyAndHostsModules()
     {
         ModEntry mod = Assert.IsType<ModEntry>(GameHost.Mod);
         Dictionary<string, Mod> loaded = Field<Dictionary<string, Mod>>(mod, "Loaded");
@@ -38,7 +38,7 @@ public class HostJobTests
     }
 
     [Fact]
-    public void Job2_PierresDoor_OpensOnWednesdayWithinHours()
+    public void PierresDoor_OpensOnWednesdayWithinHours()
     {
         do Game.Run("sleep");
         while (Game1.shortDayNameFromDayOfSeason(Game1.dayOfMonth) != "Wed");
@@ -49,7 +49,7 @@ public class HostJobTests
     }
 
     [Fact]
-    public void Job3_SkullCavernElevator_RecordsCheckpointsAndTakesPlayerThere()
+    public void SkullCavernElevator_RecordsCheckpointsAndTakesPlayerThere()
     {
         const string none = "[dialogue] The elevator hasn't reached any Skull Cavern checkpoint today.";
         Assert.Contains(none, Game.Run("sleep", "warp SkullCave 7 3", "act 6 2", "close"));
@@ -65,7 +65,7 @@ public class HostJobTests
     }
 
     [Fact]
-    public void Job4_PanSlot_TakesPansOnlyAndShowsItsTexts()
+    public void PanSlot_TakesPansOnlyAndShowsItsTexts()
     {
         PanSlot[0] = null;
         Game.Run("warp FarmHouse 5 9", "give (T)Pan", "menu");
@@ -89,7 +89,7 @@ public class HostJobTests
     }
 
     [Fact]
-    public void Job5_AutoPanning_UsesTheSlottedPanWithAHat()
+    public void AutoPanning_UsesTheSlottedPanWithAHat()
     {
         Pan pan = new();
         PanSlot[0] = pan;
@@ -104,7 +104,7 @@ public class HostJobTests
     }
 
     [Fact]
-    public void Job6_SpawnPanSpot_OnVisibleWaterAndEachConsoleRefusal()
+    public void SpawnPanSpot_OnVisibleWaterAndEachConsoleRefusal()
     {
         Game.Farmhand();
         string output = Game.Run("warp Mountain 15 16", "tf_spawn_pan_spot", "tf_spawn_pan_spot here", "warp Beach 15 5", "tf_spawn_pan_spot", "warp FarmHouse 5 9", "tf_spawn_pan_spot", "screen 1", "tf_spawn_pan_spot", "screen 0");
@@ -117,7 +117,7 @@ public class HostJobTests
     }
 
     [Fact]
-    public void Job7_CraftingRecipes_CarryThePolicyIngredients()
+    public void CraftingRecipes_CarryThePolicyIngredients()
     {
         string output = Game.Run(CraftingRecipePolicy.ExpectedIngredientPrefixes.Keys.Select(name => $"asset Data/CraftingRecipes \"{name}\"").ToArray());
         foreach ((string name, string prefix) in CraftingRecipePolicy.ExpectedIngredientPrefixes)
@@ -125,14 +125,14 @@ public class HostJobTests
     }
 
     [Fact]
-    public void Job8_Trellis_FarmerWalksThroughARaisedCrop()
+    public void Trellis_FarmerWalksThroughARaisedCrop()
     {
         Assert.Contains("[walk] at 3,26 in Farm", PlantTrellisAndWalk(3));
         Assert.All(Field<TrellisPassThrough>(GameHost.Mod, "TrellisPassThrough").GetValidationStatus().Values, Assert.True);
     }
 
     [Fact]
-    public void Job9_ValidationApi_ReportsComputedState()
+    public void ValidationApi_ReportsComputedState()
     {
         Game.Farmhand();
         string output = Game.Run("tick 60", "api GetTestSuiteIds", "api Preflight qol", "screen 1", "api Setup qol", "screen 0", "warp Town 20 20", "api Setup qol", "api Verify qol", "api Cleanup qol");
@@ -159,7 +159,7 @@ public class HostJobTests
     }
 
     [Fact]
-    public void Job10_GmcmProxy_ForwardsWithTheModuleManifest()
+    public void GmcmProxy_ForwardsWithTheModuleManifest()
     {
         IManifest host = GameHost.Mod.ModManifest;
         IConfigMenu proxy = (IConfigMenu)HostedModuleGmcmProxy.Wrap(new ConfigMenu(), typeof(IConfigMenu), host, "AutomaticGates");

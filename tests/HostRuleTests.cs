@@ -1,4 +1,4 @@
-// Rule tests of the host part (003): pan use, Skull Cavern progress and crafting recipe rewrite.
+// Rule tests of the LorvoTix host: pan use, Skull Cavern progress and crafting recipe rewrite.
 using Xunit;
 
 namespace LorvoTix.Tests;

@@ -1,4 +1,4 @@
-// Job tests of BillboardTV (001): the Treasure Trail channel, clues, game-menu tab, tokens command, validation, Treasure Machine and farmhand play, through the console.
+// Console tests of BillboardTV: the Treasure Trail channel, clues, game-menu tab, tokens command, validation, Treasure Machine and farmhand play, through the console.
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -13,12 +13,12 @@ using Xunit;
 
 namespace LorvoTix.Tests;
 
-public class TreasureJobTests
+public class TreasureConsoleTests
 {
-    private const string K = "garnovex.LorvoTix/Treasure", Spin = "click 640 480";
+    private const string KeyPrefix = "garnovex.LorvoTix/Treasure", Spin = "click 640 480";
     private static Farmer Host => Game1.MasterPlayer;
 
-    static TreasureJobTests() => Game.Run();
+    static TreasureConsoleTests() => Game.Run();
     private static readonly TreasureCatalog Catalog = JsonSerializer.Deserialize<TreasureCatalog>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "treasure-clues.json")));
 
     private static Farmer Farmhand()
@@ -32,13 +32,13 @@ public class TreasureJobTests
 
     private static void Save(Farmer who, TreasureHuntState state)
     {
-        who.modData[K + "Hunt"] = JsonSerializer.Serialize(state);
-        who.modData.Remove(K + "LuckExperience");
+        who.modData[KeyPrefix + "Hunt"] = JsonSerializer.Serialize(state);
+        who.modData.Remove(KeyPrefix + "LuckExperience");
     }
 
-    private static TreasureHuntState State(Farmer who) => JsonSerializer.Deserialize<TreasureHuntState>(who.modData[K + "Hunt"]);
-    private static int Tokens(Farmer who) => int.Parse(who.modData.GetValueOrDefault(K + "Tokens", "0"));
-    private static TreasureSpinReservation Pending(Farmer who) => who.modData.TryGetValue(K + "PendingReward", out string json) ? JsonSerializer.Deserialize<TreasureSpinReservation>(json) : null;
+    private static TreasureHuntState State(Farmer who) => JsonSerializer.Deserialize<TreasureHuntState>(who.modData[KeyPrefix + "Hunt"]);
+    private static int Tokens(Farmer who) => int.Parse(who.modData.GetValueOrDefault(KeyPrefix + "Tokens", "0"));
+    private static TreasureSpinReservation Pending(Farmer who) => who.modData.TryGetValue(KeyPrefix + "PendingReward", out string json) ? JsonSerializer.Deserialize<TreasureSpinReservation>(json) : null;
     private static int Count(Farmer who, string id) => who.Items.Where(item => item?.QualifiedItemId == id).Sum(item => item.Stack);
 
     // Chooses the Fjord Treasure Trail on the TV of the active screen's house.
@@ -52,8 +52,8 @@ public class TreasureJobTests
     private static List<Item> OpenMachine(Farmer who, int screen, int tokens)
     {
         Game.Run($"screen {screen}", "close");
-        who.modData[K + "Tokens"] = tokens.ToString();
-        who.modData.Remove(K + "PendingReward");
+        who.modData[KeyPrefix + "Tokens"] = tokens.ToString();
+        who.modData.Remove(KeyPrefix + "PendingReward");
         Game.Run($"warp {who.homeLocation} 2 4", "act 2 3");
         Assert.IsType<TreasureSlotMenu>(Game1.activeClickableMenu);
         return Backpack(who, keepTools: false);
@@ -83,7 +83,7 @@ public class TreasureJobTests
     public void TvChannel_StartsTodaysHunt_ShowsCurrentClue_ThenNoMoreClues()
     {
         Game.Run("screen 0");
-        Host.modData.Remove(K + "Hunt");
+        Host.modData.Remove(KeyPrefix + "Hunt");
         string first = WatchChannel("FarmHouse");
         TreasureHuntState state = State(Host);
         Assert.InRange(state.TargetIds.Count, 2, 5);
@@ -197,9 +197,9 @@ public class TreasureJobTests
     public void ValidationApi_ReportsComputedStatus_PassedOnTheLoadedWorld()
     {
         string passed = Game.Run("screen 0", "close", "api BillboardTV GetValidationStatus", "api BillboardTV ValidateAllClues");
-        Host.modData[K + "PendingReward"] = "{";
+        Host.modData[KeyPrefix + "PendingReward"] = "{";
         string failed = Game.Run("api BillboardTV GetValidationStatus", "api BillboardTV ValidateAllClues");
-        Host.modData.Remove(K + "PendingReward");
+        Host.modData.Remove(KeyPrefix + "PendingReward");
         Assert.Contains("{\"State\":\"PASSED\",\"CatalogCount\":\"12\"", passed);
         Assert.Contains("\"RunnableTargetCount\":\"12\"", passed);
         Assert.Contains("\"TriggerableTargetCount\":\"12\"", passed);
@@ -216,8 +216,8 @@ public class TreasureJobTests
         Game.Run("screen 0", "close", "warp FarmHouse 5 9");
         Assert.Equal("Fjord Treasure Machine", Game1.bigCraftableData[TreasureHuntManager.MachineId].Name);
         Utility.getHomeOfFarmer(Host).Objects.Remove(Machines(Host).Single().Key);
-        Host.modData.Remove(K + "MachineInstalled");
-        Host.modData.Remove(K + "TokenCatchUpV1");
+        Host.modData.Remove(KeyPrefix + "MachineInstalled");
+        Host.modData.Remove(KeyPrefix + "TokenCatchUpV1");
         int tokens = Tokens(Host), grant = TreasureEconomy.GetCatchUpTokenGrant(Game1.Date.TotalDays);
         string placed = Game.Run("tick 60"), again = Game.Run("sleep", "tick 60");
         Assert.Contains($"Granted {grant} one-time Treasure Machine catch-up tokens to {Host.Name} ({Host.UniqueMultiplayerID}); balance: {tokens + grant}.", placed);
@@ -227,7 +227,7 @@ public class TreasureJobTests
 
         static List<KeyValuePair<Microsoft.Xna.Framework.Vector2, StardewValley.Object>> Machines(Farmer who)
             => Utility.getHomeOfFarmer(who).Objects.Pairs.Where(pair => pair.Value.QualifiedItemId == TreasureHuntManager.MachineQualifiedId
-                && pair.Value.modData[K + "MachineOwner"] == who.UniqueMultiplayerID.ToString()).ToList();
+                && pair.Value.modData[KeyPrefix + "MachineOwner"] == who.UniqueMultiplayerID.ToString()).ToList();
     }
 
     [Fact]
@@ -248,7 +248,7 @@ public class TreasureJobTests
         Assert.Null(Pending(Host));
 
         Assert.Contains("You need a treasure token to spin.", Game.Run(Spin));
-        Host.modData[K + "Tokens"] = "1";
+        Host.modData[KeyPrefix + "Tokens"] = "1";
         FillBackpack(Host);
         string full = Game.Run(Spin);
         Restore(Host, items);
@@ -264,11 +264,11 @@ public class TreasureJobTests
         List<Item> items = OpenMachine(Host, 0, 3);
         for (int i = 0; i < 3; i++)
         {
-            Host.modData[K + "DrySpinsV1"] = "11";
+            Host.modData[KeyPrefix + "DrySpinsV1"] = "11";
             Game.Run(Spin);
             Assert.InRange(Pending(Host).Reward.Tier, TreasureRewardTier.Exceptional, TreasureRewardTier.Jackpot);
             Game.Run("tick 200");
-            Assert.Equal("0", Host.modData[K + "DrySpinsV1"]);
+            Assert.Equal("0", Host.modData[KeyPrefix + "DrySpinsV1"]);
         }
         Restore(Host, items);
         Game.Run("close");
@@ -281,7 +281,7 @@ public class TreasureJobTests
         TreasureSpinReservation held;
         do
         {
-            Host.modData[K + "Tokens"] = "1";
+            Host.modData[KeyPrefix + "Tokens"] = "1";
             Game.Run(Spin);
             held = Pending(Host);
             if (held.Reward.Gold > 0) Game.Run("tick 200");
@@ -309,7 +309,7 @@ public class TreasureJobTests
         Farmer farmhand = Farmhand();
         long hostId = Host.UniqueMultiplayerID;
         Hunt(farmhand, "O001", "I001");
-        farmhand.modData[K + "Tokens"] = "0";
+        farmhand.modData[KeyPrefix + "Tokens"] = "0";
         var held = new List<(ModMessageReceivedEventArgs Args, int From, long[] To)>();
         ModMessageReceivedEventArgs spinRequest = null;
         bool keptUntilAck = false;
@@ -345,10 +345,10 @@ public class TreasureJobTests
             Assert.Contains($"Won {reservation.Reward.Text}!", Game.Run("tick 200"));
             Assert.True(keptUntilAck);
             Assert.Null(Pending(farmhand));
-            Assert.Equal(reservation.ClaimId, farmhand.modData[K + "RewardReceipt"]);
+            Assert.Equal(reservation.ClaimId, farmhand.modData[KeyPrefix + "RewardReceipt"]);
             Assert.Equal((had + reservation.Reward.Count, money + reservation.Reward.Gold), (Count(farmhand, reservation.Reward.ItemId), farmhand.Money));
 
-            farmhand.modData[K + "Tokens"] = "1";
+            farmhand.modData[KeyPrefix + "Tokens"] = "1";
             GameHost.Messages.Enqueue((spinRequest, 1, [hostId]));
             Game.Run("tick");
             Assert.Equal(1, Tokens(farmhand));
@@ -369,10 +369,10 @@ public class TreasureJobTests
         Game.Run("screen 0", "close");
         if (Game1.timeOfDay > 1300) Game.Run("sleep");
         Hunt(farmhand, "T004", "O001");
-        farmhand.modData[K + "Tokens"] = "0";
+        farmhand.modData[KeyPrefix + "Tokens"] = "0";
         Game.Run("screen 1");
         WatchChannel(farmhand.homeLocation);
-        farmhand.modData[K + "Tokens"] = "9";
+        farmhand.modData[KeyPrefix + "Tokens"] = "9";
         var types = new List<string>();
         EventHandler<ModMessageReceivedEventArgs> record = (_, e) => types.Add(e.Type);
         GameHost.Mod.Helper.Events.Multiplayer.ModMessageReceived += record;

@@ -1,4 +1,4 @@
-// Rule tests of BillboardTV (001): the treasure economy, clue actions, catalog validation and the request channel.
+// Rule tests of BillboardTV: the treasure economy, clue actions, catalog validation and the request channel.
 using BillboardTV;
 using Xunit;
 
