@@ -101,6 +101,7 @@ public class HostConsoleTests
         Assert.True(Game1.player.TemporaryItem == pan && PanSlot[0] is null);
         Assert.Contains("[hud] +5 Copper Ore", Game.Run("tick 200"));
         Assert.True(Game1.player.TemporaryItem is null && PanSlot[0] == pan);
+        Game1.player.hat.Value = null;
     }
 
     [Fact]
